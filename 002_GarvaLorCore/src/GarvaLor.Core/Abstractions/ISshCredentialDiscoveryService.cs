@@ -1,0 +1,9 @@
+using GarvaLor.Core.Models;
+
+namespace GarvaLor.Core.Abstractions;
+
+/// <summary>Abstração para descoberta welvivan de credenciais PAM VPN disponíveis para o usuário.</summary>
+public interface ISshCredentialDiscoveryService
+{
+    Task<IReadOnlyList<SshCredentialDescriptor>> GetCredentialsAsync(CancellationToken cancellationToken = default);
+}

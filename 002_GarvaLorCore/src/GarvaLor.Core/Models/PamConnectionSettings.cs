@@ -1,0 +1,5 @@
+namespace GarvaLor.Core.Models;
+
+public sealed record PamConnectionSettings(
+    Uri BaseUrl,
+    string ClientId);

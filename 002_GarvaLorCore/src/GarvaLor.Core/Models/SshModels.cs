@@ -1,0 +1,10 @@
+namespace GarvaLor.Core.Models;
+
+public sealed record SshCredentialDescriptor(
+    string Id,
+    string Identifier,
+    string Username,
+    string Hostname,
+    string Type,
+    string? ManagementAddress = null
+);
