@@ -210,7 +210,7 @@ internal sealed class SshManagedConfigDocument
     }
 
     private static SshClientConfigurationException InvalidExistingConfiguration() =>
-        new(SshClientConfigurationFailure.ConfigurationInvalid,
+        new(SshClientConfigurationFailure.InvalidExistingConfiguration,
             "O arquivo de configuração SSH gerenciado tem conteúdo inesperado; nada foi alterado.");
 
     private readonly record struct Entry(string HostName, string User, int Port);

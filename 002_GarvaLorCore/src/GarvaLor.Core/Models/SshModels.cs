@@ -8,3 +8,8 @@ public sealed record SshCredentialDescriptor(
     string Type,
     string? ManagementAddress = null
 );
+
+public sealed record SshAuthorizedDeviceDescriptor(
+    string Hostname,
+    string? ManagementAddress = null
+);

@@ -56,7 +56,7 @@ public sealed class SshConnectionSessionManager : ISshConnectionSessionManager
                     try
                     {
                         if (identity.ActiveConnections == 0) ClearPendingCleanup(identity);
-                        if (result.Ownership == SshManagedIdentityOwnership.CreatedByVaultBridge)
+                        if (result.Ownership == SshManagedIdentityOwnership.Owned)
                             identity.ManagedByVaultBridge = true;
                         identity.ActiveConnections++;
                         entry.Identity = identity;
@@ -355,7 +355,7 @@ public sealed class SshConnectionSessionManager : ISshConnectionSessionManager
                     catch (Exception exception)
                     {
                         failures.Add(new SshConnectionCleanupFailure(
-                            SshConnectionCleanupStage.AgentRemoval,
+                            SshConnectionCleanupStage.AgentIdentity,
                             (exception as SshAgentOperationException)?.Failure));
                     }
                 }
@@ -378,8 +378,8 @@ public sealed class SshConnectionSessionManager : ISshConnectionSessionManager
             catch (Exception exception)
             {
                 failures.Add(new SshConnectionCleanupFailure(
-                    SshConnectionCleanupStage.ConfigurationRemoval,
-                    ClientFailure: (exception as SshClientConfigurationException)?.Failure));
+                    SshConnectionCleanupStage.ConfigEntry,
+                    ConfigFailure: (exception as SshClientConfigurationException)?.Failure));
             }
         }
 

@@ -36,3 +36,18 @@ public interface ISshAgentPublicKeyLister
 {
     Task<SshAgentPublicKeyListResult> ListAsync(string sshAddPath, TimeSpan timeout, CancellationToken cancellationToken);
 }
+
+/// <summary>
+/// One internal <c>ssh-add.exe</c> invocation: the executable, the identity file and the operation.
+/// </summary>
+public sealed record SshAddInvocation(string SshAddPath, string IdentityFilePath, SshAddOperation Operation);
+
+/// <summary>
+/// Outcome and exit code (-1 when the process did not complete) of one <c>ssh-add.exe</c> run.
+/// </summary>
+public sealed record SshAddRunResult(SshAddRunOutcome Outcome, int ExitCode);
+
+/// <summary>
+/// Normalized public keys listed by the agent; null unless <see cref="Outcome"/> is Listed.
+/// </summary>
+public sealed record SshAgentPublicKeyListResult(SshAgentPublicKeyListOutcome Outcome, IReadOnlySet<string>? PublicKeys);
