@@ -89,18 +89,18 @@ public static class ConnectionMessages
     public static string ForAgentStatus(SshAgentReadinessStatus status) => status switch
     {
         SshAgentReadinessStatus.Ready => null,
-        SshAgentReadinessStatus.ServiceStopped => AgentStopped,
-        SshAgentReadinessStatus.ServiceDisabled => AgentDisabled,
+        SshAgentReadinessStatus.Stopped => AgentStopped,
+        SshAgentReadinessStatus.Disabled => AgentDisabled,
         SshAgentReadinessStatus.ElevationRequired => AgentElevationRequired,
         SshAgentReadinessStatus.NotInstalled => AgentNotInstalled,
-        SshAgentReadinessStatus.PermissionCancelled => AgentPermissionCancelled,
+        SshAgentReadinessStatus.ElevationCancelled => AgentPermissionCancelled,
         _ => AgentPrepareFailed,
     };
 
     public static string ForAgentBlockingConnect(SshAgentReadinessStatus status) => status switch
     {
-        SshAgentReadinessStatus.ServiceStopped => ConnectAgentStopped,
-        SshAgentReadinessStatus.ServiceDisabled => ConnectAgentDisabled,
+        SshAgentReadinessStatus.Stopped => ConnectAgentStopped,
+        SshAgentReadinessStatus.Disabled => ConnectAgentDisabled,
         SshAgentReadinessStatus.ElevationRequired => ConnectAgentElevationRequired,
         SshAgentReadinessStatus.NotInstalled => AgentNotInstalled,
         _ => AgentPrepareFailed,
@@ -108,11 +108,11 @@ public static class ConnectionMessages
 
     public static string ForVsCodeLaunch(VsCodeLaunchStatus status) => status switch
     {
-        VsCodeLaunchStatus.Opened => VsCodeOpened,
+        VsCodeLaunchStatus.Started => VsCodeOpened,
         VsCodeLaunchStatus.VsCodeNotFound => VsCodeNotFound,
         VsCodeLaunchStatus.PortableModeUnsupported => VsCodePortableUnsupported,
-        VsCodeLaunchStatus.ExtensionsMissing => VsCodeExtensionsMissing,
-        VsCodeLaunchStatus.OpenSshClientUnavailable => VsCodeOpenSshUnavailable,
+        VsCodeLaunchStatus.ExtensionsDirectoryNotFound => VsCodeExtensionsMissing,
+        VsCodeLaunchStatus.OpenSshUnavailable => VsCodeOpenSshUnavailable,
         VsCodeLaunchStatus.SettingsUnavailable => VsCodeSettingsFailed,
         _ => VsCodeFailed,
     };
@@ -136,30 +136,30 @@ public static class ConnectionMessages
     {
         SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.IntegrationNotConfigured, } providerFailure =>
             WithDiagnostic(PamConfigurationMissing, providerFailure.DiagnosticCode),
-        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.AuthenticationFailure, } providerFailure =>
+        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.AuthenticationFailed, } providerFailure =>
             WithDiagnostic(PamAuthenticationRejected, providerFailure.DiagnosticCode),
-        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.RequestFailed, } providerFailure =>
+        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.ConnectionFailed, } providerFailure =>
             WithDiagnostic(PamUnreachable, providerFailure.DiagnosticCode),
         SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.CredentialNotFound, } providerFailure =>
             WithDiagnostic(PamCredentialNotFound, providerFailure.DiagnosticCode),
-        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.ResponseInvalid, } providerFailure =>
+        SenhaseguraProviderException { Reason: SenhaseguraProviderErrorReason.UnexpectedResponse, } providerFailure =>
             WithDiagnostic(PamUnexpectedResponse, providerFailure.DiagnosticCode),
         SenhaseguraProviderException providerFailure =>
             WithDiagnostic(ConnectFailed, providerFailure.DiagnosticCode),
-        SshAgentOperationException { Failure: SshAgentOperationFailure.ServiceUnavailable
-            or SshAgentOperationFailure.WindowsRuntimeUnavailable
-            or SshAgentOperationFailure.Unexpected, } =>
+        SshAgentOperationException { Failure: SshAgentOperationFailure.AgentListingFailed
+            or SshAgentOperationFailure.SshAddUnavailable
+            or SshAgentOperationFailure.ProcessFailed, } =>
             AgentUnavailable,
-        SshAgentOperationException { Failure: SshAgentOperationFailure.RequestFailed, } =>
+        SshAgentOperationException { Failure: SshAgentOperationFailure.IdentityRejected, } =>
             AgentRejectedIdentity,
-        SshAgentOperationException { Failure: SshAgentOperationFailure.Timeout, } =>
+        SshAgentOperationException { Failure: SshAgentOperationFailure.TimedOut, } =>
             AgentTimedOut,
         SshAgentOperationException { Failure: SshAgentOperationFailure.IdentityConflict, } =>
             AgentIdentityConflict,
         SshAgentOperationException => AgentFailed,
-        SshClientConfigurationException { Failure: SshClientConfigurationFailure.ManagedContentInvalid, } =>
+        SshClientConfigurationException { Failure: SshClientConfigurationFailure.InvalidExistingConfiguration, } =>
             ConfigUnexpectedContent,
-        SshClientConfigurationException { Failure: SshClientConfigurationFailure.AccessConflict, } =>
+        SshClientConfigurationException { Failure: SshClientConfigurationFailure.LockTimeout, } =>
             ConfigLocked,
         SshClientConfigurationException => ConfigFailed,
         _ => ConnectFailed,
@@ -178,7 +178,7 @@ public static class ConnectionMessages
             stages.Add("a identidade do ssh-agent");
         }
 
-        if (cleanup.Failures.Any(failure => failure.Stage == SshConnectionCleanupStage.ManagedSshConfiguration))
+        if (cleanup.Failures.Any(failure => failure.Stage == SshConnectionCleanupStage.ConfigEntry))
         {
             stages.Add("a entrada de configuração SSH");
         }

@@ -112,12 +112,12 @@ public sealed class HomeViewModel : ViewModelBase
     public bool CanStartSshAgent =>
         _agentReadiness is not null
         && !_isPreparingAgent
-        && _agentStatus is SshAgentReadinessStatus.NotStarted or SshAgentReadinessStatus.Unknown;
+        && _agentStatus is SshAgentReadinessStatus.Stopped or SshAgentReadinessStatus.Failed;
 
     public bool CanPrepareSshAgentWithPermission =>
         _agentReadiness is not null
         && !_isPreparingAgent
-        && _agentStatus is SshAgentReadinessStatus.Unavailable or SshAgentReadinessStatus.StopNotPermitted;
+        && _agentStatus is SshAgentReadinessStatus.Disabled or SshAgentReadinessStatus.ElevationRequired;
 
     public bool IsPreparingSshAgent
     {
@@ -547,7 +547,7 @@ public sealed class HomeViewModel : ViewModelBase
         var resolution = SshConnectionTargetResolver.Resolve(
             SelectedCredential.Descriptor,
             address,
-            deviceHostname: server.Descriptor.Hostname);
+            aliasDisplayHost: server.Descriptor.Hostname);
         if (resolution.Target is null)
         {
             server.HasError = true;
@@ -576,7 +576,7 @@ public sealed class HomeViewModel : ViewModelBase
 
             var lease = await _sessionManager.AcquireAsync(resolution.Target, CancellationToken.None);
             server.SetLease(lease);
-            server.StatusMessage = lease.Ownership == SshManagedIdentityOwnership.Preexisting
+            server.StatusMessage = lease.Ownership == SshManagedIdentityOwnership.PreexistingNotOwned
                 ? "Sessão preparada. A chave desta credencial já estava no ssh-agent e não será removida ao desconectar."
                 : "Sessão preparada.";
         }
@@ -641,7 +641,7 @@ public sealed class HomeViewModel : ViewModelBase
         }
 
         var observed = await _agentReadiness.CheckAsync(cancellationToken);
-        if (observed == SshAgentReadinessStatus.Unknown)
+        if (observed == SshAgentReadinessStatus.Failed)
         {
             _agentStatus = null;
             SshAgent = new StatusCardViewModel("SSH Agent", EnvironmentStatus.Unknown);
@@ -662,7 +662,7 @@ public sealed class HomeViewModel : ViewModelBase
     private Task PrepareSshAgentAsync()
     {
         return RunAgentPreparationAsync(
-            action: () => _agentReadiness!.PrepareWithElevationAsync(allowPermissionPrompt: true, CancellationToken.None));
+            action: () => _agentReadiness!.PrepareWithElevationAsync(confirmStartupChange: true, CancellationToken.None));
     }
 
     private async Task RunAgentPreparationAsync(Func<Task<SshAgentReadinessStatus>> action)
@@ -682,11 +682,11 @@ public sealed class HomeViewModel : ViewModelBase
         }
         catch (OperationCanceledException)
         {
-            ApplyAgentStatus(SshAgentReadinessStatus.Unknown);
+            ApplyAgentStatus(SshAgentReadinessStatus.Failed);
         }
         catch (Exception)
         {
-            ApplyAgentStatus(SshAgentReadinessStatus.Unknown);
+            ApplyAgentStatus(SshAgentReadinessStatus.Failed);
         }
         finally
         {
@@ -696,19 +696,19 @@ public sealed class HomeViewModel : ViewModelBase
 
     private void ApplyAgentStatus(SshAgentReadinessStatus status)
     {
-        if (status != SshAgentReadinessStatus.NotApplicable)
+        if (status != SshAgentReadinessStatus.ElevationCancelled)
         {
             _agentStatus = status;
             SshAgent = new StatusCardViewModel("SSH Agent", status switch
             {
                 SshAgentReadinessStatus.Ready => EnvironmentStatus.Ready,
-                SshAgentReadinessStatus.StartFailed or SshAgentReadinessStatus.Unknown => EnvironmentStatus.Error,
+                SshAgentReadinessStatus.Failed => EnvironmentStatus.Error,
                 _ => EnvironmentStatus.Warning
             });
         }
 
         SshAgentMessage = ConnectionMessages.ForAgentStatus(status);
-        HasSshAgentError = status is SshAgentReadinessStatus.StartFailed or SshAgentReadinessStatus.Unknown;
+        HasSshAgentError = status is SshAgentReadinessStatus.Failed;
         NotifySshAgentActionsChanged();
     }
 
@@ -805,7 +805,7 @@ public sealed class HomeViewModel : ViewModelBase
             return;
         }
 
-        var resolution = SshConnectionTargetResolver.Resolve(SelectedCredential.Descriptor, address, deviceHostname: SelectedDevice.Descriptor.Hostname);
+        var resolution = SshConnectionTargetResolver.Resolve(SelectedCredential.Descriptor, address, aliasDisplayHost: SelectedDevice.Descriptor.Hostname);
         SelectedTarget = resolution.Target;
         SelectionStatusMessage = resolution.Target is not null
             ? "Pronto para conexão."
@@ -816,7 +816,7 @@ public sealed class HomeViewModel : ViewModelBase
     {
         return reason switch
         {
-            SenhaseguraProviderErrorReason.NotConfigured => "Configuração incompleta. Salve a URL, o Client ID e o Client Secret em Configurações.",
+            SenhaseguraProviderErrorReason.IntegrationNotConfigured => "Configuração incompleta. Salve a URL, o Client ID e o Client Secret em Configurações.",
             SenhaseguraProviderErrorReason.AuthenticationFailed => "Credenciais rejeitadas pelo PAM.",
             SenhaseguraProviderErrorReason.ConnectionFailed => "Não foi possível se comunicar com o PAM. Verifique a URL e sua conexão.",
             SenhaseguraProviderErrorReason.UnexpectedResponse => "O PAM respondeu de forma inesperada ao listar os acessos.",
@@ -828,11 +828,11 @@ public sealed class HomeViewModel : ViewModelBase
     {
         return reason switch
         {
-            SshConnectionTargetUnresolvedReason.NoConnectableAddress =>
+            SshConnectionTargetUnresolvedReason.MissingHost =>
                 "Esta credencial não informa um endereço conectável (IP ou hostname válido).",
-            SshConnectionTargetUnresolvedReason.InvalidHostname =>
+            SshConnectionTargetUnresolvedReason.InvalidHostOverride =>
                 "O endereço do servidor selecionado não é válido para uma conexão SSH.",
-            SshConnectionTargetUnresolvedReason.InvalidUsername =>
+            SshConnectionTargetUnresolvedReason.InvalidUser =>
                 "O usuário desta credencial não é válido para uma conexão SSH.",
             _ => "Não foi possível determinar o destino desta credencial."
         };

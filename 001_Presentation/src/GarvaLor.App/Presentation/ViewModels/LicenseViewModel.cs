@@ -50,23 +50,23 @@ public sealed class LicenseViewModel : ViewModelBase
             return;
         }
 
-        HasError = importing || result.Failure != Core.Licensing.LicenseFailureReason.None;
+        HasError = importing || result.Failure != Core.Licensing.LicenseFailureReason.NotActivated;
         StatusMessage = Describe(result.Failure!.Value, importing);
     }
 
     // Public, deliberate, PT-BR messages — no raw result, token, key, signature footprint or internal stack trace.
     private static string Describe(Core.Licensing.LicenseFailureReason reason, bool importing) => reason switch
     {
-        Core.Licensing.LicenseFailureReason.None => "Nenhuma ativação importada neste computador.",
-        Core.Licensing.LicenseFailureReason.Malformed => "Arquivo de ativação inválido.",
-        Core.Licensing.LicenseFailureReason.UnsupportedFormat => "Formato de ativação não suportado por esta versão do VaultBridge.",
-        Core.Licensing.LicenseFailureReason.SignatureInvalid => "Assinatura da ativação inválida.",
-        Core.Licensing.LicenseFailureReason.IdentityMismatch => "A ativação contém dados inválidos.",
-        Core.Licensing.LicenseFailureReason.WrongDevice => "Esta ativação foi emitida para outro dispositivo.",
+        Core.Licensing.LicenseFailureReason.NotActivated => "Nenhuma ativação importada neste computador.",
+        Core.Licensing.LicenseFailureReason.InvalidFormat => "Arquivo de ativação inválido.",
+        Core.Licensing.LicenseFailureReason.UnsupportedSchema => "Formato de ativação não suportado por esta versão do VaultBridge.",
+        Core.Licensing.LicenseFailureReason.InvalidSignature => "Assinatura da ativação inválida.",
+        Core.Licensing.LicenseFailureReason.InvalidFields => "A ativação contém dados inválidos.",
+        Core.Licensing.LicenseFailureReason.DeviceMismatch => "Esta ativação foi emitida para outro dispositivo.",
         Core.Licensing.LicenseFailureReason.NotYetValid => "A ativação ainda não está em vigor.",
         Core.Licensing.LicenseFailureReason.Expired => "A ativação expirou.",
-        Core.Licensing.LicenseFailureReason.UnknownDevice => "Não foi possível identificar este dispositivo.",
-        Core.Licensing.LicenseFailureReason.NotConfigured => "Esta versão do VaultBridge não está configurada para verificar licenças.",
+        Core.Licensing.LicenseFailureReason.DeviceIdentityUnavailable => "Não foi possível identificar este dispositivo.",
+        Core.Licensing.LicenseFailureReason.PublicKeyNotConfigured => "Esta versão do VaultBridge não está configurada para verificar licenças.",
         _ => importing ? "Não foi possível importar a ativação." : "Licença inválida."
     };
 }

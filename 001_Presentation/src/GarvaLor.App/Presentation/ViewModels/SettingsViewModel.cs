@@ -151,13 +151,13 @@ public sealed class SettingsViewModel : ViewModelBase
 
     private static string MapErrorMessage(SenhaseguraProviderErrorReason reason) => reason switch
     {
-        SenhaseguraProviderErrorReason.NotConfigured =>
+        SenhaseguraProviderErrorReason.IntegrationNotConfigured =>
             "Configuração incompleta. Preencha e salve a URL, o Client ID e o Client Secret antes de testar.",
         SenhaseguraProviderErrorReason.AuthenticationFailed =>
             "Credenciais rejeitadas pelo PAM.",
-        SenhaseguraProviderErrorReason.NetworkFailure =>
+        SenhaseguraProviderErrorReason.ConnectionFailed =>
             "Não foi possível se comunicar com o PAM. Verifique a URL e sua conexão.",
-        SenhaseguraProviderErrorReason.InvalidResponse =>
+        SenhaseguraProviderErrorReason.UnexpectedResponse =>
             "O PAM respondeu de forma inesperada.",
         _ => "Não foi possível testar a configuração. Tente novamente."
     };

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GarvaLor.App;
+
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+}
