@@ -52,9 +52,11 @@ public sealed class SshConnectionSessionManager : ISshConnectionSessionManager
                     var result = await _orchestrator.PrepareConnectionAsync(target, cancellationToken)
                         .ConfigureAwait(false);
                     var identity = GetIdentityState(result.IdentityId);
-                    await identity.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+                    await identity.Gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
                     try
                     {
+                        if (entry.IdentityReferencePending && ReferenceEquals(entry.Identity, identity))
+                            identity.ActiveConnections--;
                         if (identity.ActiveConnections == 0) ClearPendingCleanup(identity);
                         if (result.Ownership == SshManagedIdentityOwnership.Owned)
                             identity.ManagedByVaultBridge = true;
