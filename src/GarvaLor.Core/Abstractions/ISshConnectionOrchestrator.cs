@@ -2,7 +2,7 @@ using GarvaLor.Core.Models;
 
 namespace GarvaLor.Core.Abstractions;
 
-/// <summary>Coordenador em processo da orquestração de conexão SSH V1.</summary>
+/// <summary>Coordenador em processo da orquestração de conexão SSH.</summary>
 public interface ISshConnectionOrchestrator
 {
     Task<SshConnectionPreparationResult> PrepareConnectionAsync(

@@ -58,7 +58,7 @@ public sealed class Win32OpenSshAgentService : ISshAgentService
 
     public Task<bool> IsAgentRunningAsync(CancellationToken cancellationToken = default)
     {
-        throw new NotImplementedException("ssh-agent detection will be implemented in a future phase.");
+        throw new NotImplementedException("ssh-agent detection is not implemented.");
     }
 
     public async Task AddIdentityAsync(
