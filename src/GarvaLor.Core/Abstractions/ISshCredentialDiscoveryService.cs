@@ -2,7 +2,7 @@ using GarvaLor.Core.Models;
 
 namespace GarvaLor.Core.Abstractions;
 
-/// <summary>Abstração para descoberta welvivan de credenciais PAM VPN disponíveis para o usuário.</summary>
+/// <summary>Abstração para descoberta segura de credenciais PAM VPN disponíveis para o usuário.</summary>
 public interface ISshCredentialDiscoveryService
 {
     Task<IReadOnlyList<SshCredentialDescriptor>> GetCredentialsAsync(CancellationToken cancellationToken = default);

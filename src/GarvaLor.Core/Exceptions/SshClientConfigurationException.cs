@@ -8,7 +8,7 @@ public enum SshClientConfigurationFailure
     LockTimeout
 }
 
-/// <summary>Exceção fixa e welvivan: jamais carrega caminho, conteúdo ou exceção nativa.</summary>
+/// <summary>Exceção fixa e segura: jamais carrega caminho, conteúdo ou exceção nativa.</summary>
 
 public sealed class SshClientConfigurationException : Exception
 {

@@ -6,7 +6,7 @@ namespace GarvaLor.Infrastructure.Configuration;
 
 /// <summary>
 /// Persists the non-secret PAM connection configuration (base URL and client id) as a JSON file
-/// under <c>%LOCALAPPDATA%\SeguraSSH\config.json</c>. Writes are atomic (temp file + rename) so a
+/// under <c>%LOCALAPPDATA%\GarvaLor\config.json</c>. Writes are atomic (temp file + rename) so a
 /// crash mid-save cannot corrupt the file. The client secret is intentionally not part of the
 /// persisted state.
 /// </summary>

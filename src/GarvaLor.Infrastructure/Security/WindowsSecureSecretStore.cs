@@ -5,7 +5,7 @@ using GarvaLor.Core.Abstractions;
 namespace GarvaLor.Infrastructure.Security;
 
 /// <summary>
-/// Persists local secrets in DPAPI-protected files under <c>%LOCALAPPDATA%\SeguraSSH\secrets</c>.
+/// Persists local secrets in DPAPI-protected files under <c>%LOCALAPPDATA%\GarvaLor\secrets</c>.
 /// The on-disk file name is the SHA-256 hash of the logical key, so any key is safe as a file name.
 /// </summary>
 public sealed class WindowsSecureSecretStore : ISecureSecretStore
