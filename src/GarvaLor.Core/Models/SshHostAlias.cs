@@ -22,10 +22,11 @@ public static class SshHostAliasFactory
         ArgumentException.ThrowIfNullOrWhiteSpace(destinationHost);
 
         var hash = ComputeHash(credentialId, destinationHost);
-        const string prefix = "vaultbridge-";
         var slugSource = string.IsNullOrWhiteSpace(displayHost) ? destinationHost : displayHost;
         var slug = Slugify(slugSource);
-        var alias = slug.Length == 0 ? $"{prefix}{hash}" : $"{prefix}{slug}-{hash}";
+        var alias = slug.Length == 0
+            ? $"{SshHostConfigurationRules.AliasPrefix}{hash}"
+            : $"{SshHostConfigurationRules.AliasPrefix}{slug}-{hash}";
         if (!SshHostConfigurationRules.IsValidAlias(alias)) throw new InvalidOperationException("Não foi possível gerar um alias SSH válido.");
         return alias;
     }
@@ -40,7 +41,7 @@ public static class SshHostAliasFactory
         }
 
         var hash = ComputeHash(credentialId, destinationHost);
-        return string.Equals(alias, $"vaultbridge-{hash}", StringComparison.Ordinal)
+        return string.Equals(alias, $"{SshHostConfigurationRules.AliasPrefix}{hash}", StringComparison.Ordinal)
                || alias.EndsWith($"-{hash}", StringComparison.Ordinal);
     }
 

@@ -171,7 +171,7 @@ public sealed class WindowsSshAgentPreparationService : ISshAgentPreparationServ
     {
         try
         {
-            return _serviceQuery.Query("ssh-agent");
+            return _serviceQuery.Query(WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -184,7 +184,7 @@ public sealed class WindowsSshAgentPreparationService : ISshAgentPreparationServ
     {
         try
         {
-            return _serviceConfigurator.SetManualStartType("ssh-agent");
+            return _serviceConfigurator.SetManualStartType(WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

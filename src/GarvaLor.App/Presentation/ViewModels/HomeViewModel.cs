@@ -257,7 +257,7 @@ public sealed class HomeViewModel : ViewModelBase
         {
             if (IsSessionLocked && !ReferenceEquals(value, _selectedCredential))
             {
-                ExplainWhenIdleSession("Desconecte antes de trocar a credencial.");
+                ExplainWhenIdleSession(ConnectionMessages.SelectionLocked);
                 OnPropertyChanged(nameof(SelectedCredential));
                 return;
             }
@@ -276,7 +276,7 @@ public sealed class HomeViewModel : ViewModelBase
         {
             if (IsSessionLocked && !ReferenceEquals(value, _selectedDevice))
             {
-                ExplainWhenIdleSession("Desconecte antes de trocar a credencial.");
+                ExplainWhenIdleSession(ConnectionMessages.SelectionLocked);
                 OnPropertyChanged(nameof(SelectedDevice));
                 return;
             }
@@ -387,7 +387,7 @@ public sealed class HomeViewModel : ViewModelBase
         {
             if (IsSessionLocked)
             {
-                ExplainWhenIdleSession("Desconecte antes de recarregar os acessos.");
+                ExplainWhenIdleSession(ConnectionMessages.ReloadLocked);
             }
 
             return;
@@ -446,17 +446,17 @@ public sealed class HomeViewModel : ViewModelBase
         var target = SelectedTarget!;
         IsConnecting = true;
         HasConnectionError = false;
-        ConnectionStatusMessage = "Preparando conexão...";
+        ConnectionStatusMessage = ConnectionMessages.Preparing;
 
         try
         {
             _lease = await _sessionManager.AcquireAsync(target, cancellationToken);
             NotifySessionStateChanged();
-            ConnectionStatusMessage = "Sessão preparada.";
+            ConnectionStatusMessage = ConnectionMessages.Prepared;
         }
         catch (OperationCanceledException)
         {
-            ConnectionStatusMessage = "Conexão cancelada.";
+            ConnectionStatusMessage = ConnectionMessages.ConnectCancelled;
         }
         catch (Exception exception)
         {
@@ -479,18 +479,18 @@ public sealed class HomeViewModel : ViewModelBase
         var lease = _lease!;
         IsDisconnecting = true;
         HasConnectionError = false;
-        ConnectionStatusMessage = "Desconectando...";
+        ConnectionStatusMessage = ConnectionMessages.Disconnecting;
 
         try
         {
             await lease.ReleaseAsync(cancellationToken);
             _lease = null;
             NotifySessionStateChanged();
-            ConnectionStatusMessage = "Sessão encerrada. Pronto para conexão.";
+            ConnectionStatusMessage = ConnectionMessages.Disconnected;
         }
         catch (OperationCanceledException)
         {
-            ConnectionStatusMessage = "Desconexão cancelada. A sessão continua ativa.";
+            ConnectionStatusMessage = ConnectionMessages.DisconnectCancelled;
         }
         catch (Exception exception)
         {
@@ -557,7 +557,7 @@ public sealed class HomeViewModel : ViewModelBase
 
         server.IsConnecting = true;
         server.HasError = false;
-        server.StatusMessage = "Preparando conexão...";
+        server.StatusMessage = ConnectionMessages.Preparing;
         NotifyServerSessionStateChanged();
 
         try
@@ -577,12 +577,12 @@ public sealed class HomeViewModel : ViewModelBase
             var lease = await _sessionManager.AcquireAsync(resolution.Target, CancellationToken.None);
             server.SetLease(lease);
             server.StatusMessage = lease.Ownership == SshManagedIdentityOwnership.PreexistingNotOwned
-                ? "Sessão preparada. A chave desta credencial já estava no ssh-agent e não será removida ao desconectar."
-                : "Sessão preparada.";
+                ? ConnectionMessages.PreparedPreexistingKey
+                : ConnectionMessages.Prepared;
         }
         catch (OperationCanceledException)
         {
-            server.StatusMessage = "Conexão cancelada.";
+            server.StatusMessage = ConnectionMessages.ConnectCancelled;
         }
         catch (Exception exception)
         {
@@ -608,18 +608,18 @@ public sealed class HomeViewModel : ViewModelBase
 
         server.IsDisconnecting = true;
         server.HasError = false;
-        server.StatusMessage = "Desconectando...";
+        server.StatusMessage = ConnectionMessages.Disconnecting;
         NotifyServerSessionStateChanged();
 
         try
         {
             await lease.ReleaseAsync(CancellationToken.None);
             server.ClearLease();
-            server.StatusMessage = "Sessão encerrada. Pronto para conexão.";
+            server.StatusMessage = ConnectionMessages.Disconnected;
         }
         catch (OperationCanceledException)
         {
-            server.StatusMessage = "Desconexão cancelada. A sessão continua ativa.";
+            server.StatusMessage = ConnectionMessages.DisconnectCancelled;
         }
         catch (Exception exception)
         {
@@ -669,7 +669,7 @@ public sealed class HomeViewModel : ViewModelBase
     {
         IsPreparingSshAgent = true;
         HasSshAgentError = false;
-        SshAgentMessage = "Iniciando o SSH Agent...";
+        SshAgentMessage = ConnectionMessages.AgentStarting;
 
         try
         {
@@ -677,7 +677,7 @@ public sealed class HomeViewModel : ViewModelBase
             ApplyAgentStatus(status);
             if (status == SshAgentReadinessStatus.Ready)
             {
-                SshAgentMessage = "SSH Agent pronto. Você já pode conectar.";
+                SshAgentMessage = ConnectionMessages.AgentReadyConnectAgain;
             }
         }
         catch (OperationCanceledException)
@@ -731,7 +731,7 @@ public sealed class HomeViewModel : ViewModelBase
         }
 
         server.HasError = false;
-        server.StatusMessage = "Abrindo o VS Code...";
+        server.StatusMessage = ConnectionMessages.OpeningVsCode;
 
         try
         {
@@ -742,7 +742,7 @@ public sealed class HomeViewModel : ViewModelBase
         catch (Exception)
         {
             server.HasError = true;
-            server.StatusMessage = "Não foi possível iniciar o VS Code. Tente novamente.";
+            server.StatusMessage = ConnectionMessages.VsCodeFailed;
         }
     }
 
@@ -816,9 +816,9 @@ public sealed class HomeViewModel : ViewModelBase
     {
         return reason switch
         {
-            SenhaseguraProviderErrorReason.IntegrationNotConfigured => "Configuração incompleta. Salve a URL, o Client ID e o Client Secret em Configurações.",
-            SenhaseguraProviderErrorReason.AuthenticationFailed => "Credenciais rejeitadas pelo PAM.",
-            SenhaseguraProviderErrorReason.ConnectionFailed => "Não foi possível se comunicar com o PAM. Verifique a URL e sua conexão.",
+            SenhaseguraProviderErrorReason.IntegrationNotConfigured => ConnectionMessages.PamConfigurationMissing,
+            SenhaseguraProviderErrorReason.AuthenticationFailed => ConnectionMessages.PamAuthenticationRejected,
+            SenhaseguraProviderErrorReason.ConnectionFailed => ConnectionMessages.PamUnreachable,
             SenhaseguraProviderErrorReason.UnexpectedResponse => "O PAM respondeu de forma inesperada ao listar os acessos.",
             _ => "Não foi possível carregar os acessos. Tente novamente."
         };

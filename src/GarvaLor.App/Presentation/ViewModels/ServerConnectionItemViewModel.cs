@@ -26,9 +26,9 @@ public sealed class ServerConnectionItemViewModel : ViewModelBase
         ArgumentNullException.ThrowIfNull(connect);
         ArgumentNullException.ThrowIfNull(disconnect);
         Descriptor = descriptor;
-        DisplayName = DisplayText.Clean(descriptor.Hostname, 80)
-            ?? DisplayText.Clean(descriptor.ManagementAddress, 80)
-            ?? "Servidor sem nome";
+        DisplayName = DisplayText.Clean(descriptor.Hostname)
+            ?? DisplayText.Clean(descriptor.ManagementAddress)
+            ?? DeviceItemViewModel.UnnamedLabel;
         _connectCommand = new AsyncRelayCommand(() => connect(this), () => CanConnect);
         _disconnectCommand = new AsyncRelayCommand(() => disconnect(this), () => CanDisconnect);
         _canOpenInVsCode = openInVsCode is not null;
@@ -108,5 +108,5 @@ public sealed class ServerConnectionItemViewModel : ViewModelBase
     }
 
     // Never exposes the lease, the SSH username or the private key.
-    public override string ToString() => "ServerConnectionItemViewModel";
+    public override string ToString() => nameof(ServerConnectionItemViewModel);
 }

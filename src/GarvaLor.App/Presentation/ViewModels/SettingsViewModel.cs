@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using GarvaLor.App.Presentation.Commands;
 using GarvaLor.Core.Abstractions;
 using GarvaLor.Core.Models;
@@ -63,12 +64,12 @@ public sealed class SettingsViewModel : ViewModelBase
             {
                 // WPF command managers do not reliably invalidate both the initial
                 // can-execute state and a property transition between two async commands.
-                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+                CommandManager.InvalidateRequerySuggested();
             }
         }
     }
 
-    public System.Windows.Input.ICommand TestConfigurationCommand { get; }
+    public ICommand TestConfigurationCommand { get; }
 
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -154,9 +155,9 @@ public sealed class SettingsViewModel : ViewModelBase
         SenhaseguraProviderErrorReason.IntegrationNotConfigured =>
             "Configuração incompleta. Preencha e salve a URL, o Client ID e o Client Secret antes de testar.",
         SenhaseguraProviderErrorReason.AuthenticationFailed =>
-            "Credenciais rejeitadas pelo PAM.",
+            ConnectionMessages.PamAuthenticationRejected,
         SenhaseguraProviderErrorReason.ConnectionFailed =>
-            "Não foi possível se comunicar com o PAM. Verifique a URL e sua conexão.",
+            ConnectionMessages.PamUnreachable,
         SenhaseguraProviderErrorReason.UnexpectedResponse =>
             "O PAM respondeu de forma inesperada.",
         _ => "Não foi possível testar a configuração. Tente novamente."
