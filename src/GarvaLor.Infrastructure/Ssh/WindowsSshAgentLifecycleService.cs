@@ -140,7 +140,7 @@ public sealed class WindowsSshAgentLifecycleService : ISshAgentLifecycleService
         try
         {
             return _serviceQuery.Query(
-                GarvaLor.Infrastructure.Ssh.WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
+                WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -152,7 +152,7 @@ public sealed class WindowsSshAgentLifecycleService : ISshAgentLifecycleService
     {
         try
         {
-            return _serviceStarter.Start(GarvaLor.Infrastructure.Ssh.WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
+            return _serviceStarter.Start(WindowsOpenSshEnvironmentDiagnosticsService.AgentServiceName);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Input;
 using GarvaLor.App.Presentation.Commands;
 using GarvaLor.Core.Abstractions;
+using GarvaLor.Providers.Senhasegura.Authentication;
 
 namespace GarvaLor.App.Presentation.ViewModels;
 
@@ -11,7 +12,7 @@ public sealed class MainViewModel : ViewModelBase
 
     public MainViewModel(
         IPamConfigurationService pamConfigurationService,
-        Providers.Senhasegura.Authentication.ISenhaseguraAuthenticator authenticator,
+        ISenhaseguraAuthenticator authenticator,
         ISshCredentialDiscoveryService discoveryService,
         ISshAuthorizedDeviceDiscoveryService deviceDiscoveryService,
         ISshConnectionSessionManager sessionManager,
